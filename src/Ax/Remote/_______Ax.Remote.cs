@@ -375,7 +375,7 @@ namespace Ax.Remote
 			try
 			{
 				string basePath = Path.GetFullPath(baseFolder);
-				if (!basePath.EndsWith("\\"))
+				if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
 				{
 					basePath = basePath + "\\";
 				}
