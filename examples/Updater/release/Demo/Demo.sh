@@ -1,0 +1,2 @@
+#!/bin/sh
+echo "Demo 2.0.1 $@"
