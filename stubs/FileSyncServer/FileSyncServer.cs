@@ -2,7 +2,6 @@
 // <目录>/<SyncID>/ 下的文件就是该 SyncID 的发布版本；<目录>/FileSyncServer.ini 是“键=值”的纯文本配置：
 // user、password，以及每个 SyncID 的 <SyncID>.mainFile、.argument、.version、.configFile、.setupInfo、.productInfo、.image。
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Ax.Remote;
