@@ -17,6 +17,7 @@ namespace Ax.Tests
 			Assert.Equal("产品信息 v1.0", Encryption.DESDecrypt(cipher, "key12345"));
 			Assert.Equal(cipher, Encryption.DESDecrypt(cipher, "otherkey"));
 			Assert.Equal("not base64!", Encryption.DESDecrypt("not base64!", "key12345"));
+			Assert.Equal("产品信息 v1.0", Encryption.DESDecrypt(Encryption.DESEncrypt("产品信息 v1.0", "加密密钥"), "加密密钥"));
 
 			byte[] plain = { 0, 1, 2, 250 };
 			byte[] cipherBytes = Encryption.DESEncrypt(plain, "k").ToArray();

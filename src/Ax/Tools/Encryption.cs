@@ -61,6 +61,7 @@ namespace Ax.Tools
 				using (MemoryStream encStream = new MemoryStream())
 				{
 					Byte[] rgbKey = Encoding.UTF8.GetBytes(encrKey.Substring(0, 8));
+					Array.Resize(ref rgbKey, 8); // 非ASCII字符的UTF-8编码超过8字节，DES密钥只取前8字节
 
 					using (CryptoStream encStream1 = new CryptoStream(encStream, des.CreateEncryptor(rgbKey, Key), CryptoStreamMode.Write))
 					{
@@ -128,6 +129,7 @@ namespace Ax.Tools
 				using (MemoryStream decStream = new MemoryStream())
 				{
 					Byte[] rgbKey = Encoding.UTF8.GetBytes(decrKey.Substring(0, 8));
+					Array.Resize(ref rgbKey, 8); // 非ASCII字符的UTF-8编码超过8字节，DES密钥只取前8字节
 
 					try
 					{
