@@ -25,6 +25,7 @@ namespace Insert
 				rk = Registry.LocalMachine.OpenSubKey(Constants.REGEDIT_PRODUCT_KEY + productNameEnglish, false);
 				result = rk.GetValue(Constants.INFO_NAME_PRODUCT_VERSION, String.Empty).ToString();
 				uninstallFile = rk.GetValue(Constants.INFO_NAME_UNINSTALL, String.Empty).ToString();
+				rk.Close();
 			}
 			catch
 			{
@@ -47,6 +48,7 @@ namespace Insert
 			{
 				rk = Registry.LocalMachine.OpenSubKey(Constants.REGEDIT_PRODUCT_KEY + productNameEnglish, true);
 				rk.SetValue(Constants.INFO_NAME_PRODUCT_VERSION, productVersion);
+				rk.Close();
 			}
 			catch
 			{
@@ -87,7 +89,8 @@ namespace Insert
 			, string companyName, string companyURL)
 		{
 			RegistryKey rk = Registry.LocalMachine.OpenSubKey(Constants.REGEDIT_UNINSTALL_KEY, true);
-			rk.CreateSubKey(productNameEnglish);
+			rk.CreateSubKey(productNameEnglish).Close();
+			rk.Close();
 
 			rk = Registry.LocalMachine.OpenSubKey(Constants.REGEDIT_PRODUCT_KEY + productNameEnglish, true);
 			rk.SetValue(Constants.INFO_NAME_DISPLAY_ICON, icoFilePath);
@@ -96,6 +99,7 @@ namespace Insert
 			rk.SetValue(Constants.INFO_NAME_PUBLISHER, companyName);
 			rk.SetValue(Constants.INFO_NAME_UNINSTALL, uninstallPath);
 			rk.SetValue(Constants.INFO_NAME_URL_UPDATE_INFO, companyURL);
+			rk.Close();
 		}
 
 		/// <summary>

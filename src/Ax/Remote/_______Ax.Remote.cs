@@ -496,6 +496,10 @@ namespace Ax.Remote
 		private bool Uploadin(String fileName, int rootLen)
 		{
 			byte[] buffer = GetFileBytes(fileName);
+			if (buffer == null)
+			{
+				return false;
+			}
 			if (buffer.Length == 0)
 			{
 				return true;
@@ -505,7 +509,7 @@ namespace Ax.Remote
 		}
 
 		/// <summary>
-		/// 从文件中取字节流
+		/// 从文件中取字节流，读取失败时返回null
 		/// </summary>
 		/// <param name="fileName"></param>
 		/// <returns></returns>
@@ -522,7 +526,7 @@ namespace Ax.Remote
 				}
 				catch
 				{
-					return new byte[0];
+					return null;
 				}
 			}
 			return new byte[0];
