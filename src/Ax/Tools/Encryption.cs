@@ -50,7 +50,7 @@ namespace Ax.Tools
 		/// <returns></returns>
 		public static MemoryStream DESEncrypt(Byte[] plainBytes, string encrKey)
 		{
-			byte[] Key = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
+			byte[] rgbIV = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
 			encrKey = encrKey.PadLeft(8, ' ');
 
 			MemoryStream ms = null;
@@ -63,11 +63,11 @@ namespace Ax.Tools
 					Byte[] rgbKey = Encoding.UTF8.GetBytes(encrKey.Substring(0, 8));
 					Array.Resize(ref rgbKey, 8); // 非ASCII字符的UTF-8编码超过8字节，DES密钥只取前8字节
 
-					using (CryptoStream encStream1 = new CryptoStream(encStream, des.CreateEncryptor(rgbKey, Key), CryptoStreamMode.Write))
+					using (CryptoStream cryptoStream = new CryptoStream(encStream, des.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write))
 					{
-						encStream1.Write(plainBytes, 0, plainBytes.Length);
-						encStream1.FlushFinalBlock();
-						encStream1.Close();
+						cryptoStream.Write(plainBytes, 0, plainBytes.Length);
+						cryptoStream.FlushFinalBlock();
+						cryptoStream.Close();
 					}
 					ms = new MemoryStream(encStream.ToArray());
 					encStream.Close();
@@ -121,7 +121,7 @@ namespace Ax.Tools
 			decrKey = decrKey.PadLeft(8, ' ');
 			MemoryStream result;
 
-			byte[] Key = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
+			byte[] rgbIV = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
 
 			using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
 			{
@@ -133,11 +133,11 @@ namespace Ax.Tools
 
 					try
 					{
-						using (CryptoStream decStream1 = new CryptoStream(decStream, des.CreateDecryptor(rgbKey, Key), CryptoStreamMode.Write))
+						using (CryptoStream cryptoStream = new CryptoStream(decStream, des.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write))
 						{
-							decStream1.Write(cipherBytes, 0, cipherBytes.Length);
-							decStream1.FlushFinalBlock();
-							decStream1.Close();
+							cryptoStream.Write(cipherBytes, 0, cipherBytes.Length);
+							cryptoStream.FlushFinalBlock();
+							cryptoStream.Close();
 						}
 					}
 					catch
