@@ -317,7 +317,7 @@ namespace Ax.Remote
             _CallDataComplete(datas);
         }
 
-        private void SendDisconnected(object data)
+        private void SendCallDataComplete(object data)
         {
             if (data == null)
                 return;
