@@ -27,8 +27,7 @@ namespace Ax.Drawing
                 _CanAnimate = ImageAnimator.CanAnimate(_image);
                 if (_CanAnimate)
                 {
-                    Guid[] da = _image.FrameDimensionsList;
-                    _Dimension = new FrameDimension(da[0]);
+                    _Dimension = new FrameDimension(_image.FrameDimensionsList[0]);
                     _FrameCount = _image.GetFrameCount(_Dimension);
                 }
             }

@@ -210,7 +210,6 @@ namespace Ax.Remote
 		/// <param name="info"></param>
 		public void SaveProductInfo(string info)
 		{
-			string applicationPath = Application.StartupPath;
 			if (File.Exists(this.TargetFolder + Constants.FILE_NAME_COMPANY_BMP))
 			{
 					if (info == null) return;
@@ -246,7 +245,7 @@ namespace Ax.Remote
 		{
 			if (File.Exists(this.TargetFolder + fileName))
 			{
-				Process process = Process.Start(this.TargetFolder + fileName, args);
+				Process.Start(this.TargetFolder + fileName, args);
 			}
 		}
 
