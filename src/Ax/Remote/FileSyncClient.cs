@@ -19,7 +19,7 @@ namespace Ax.Remote
 	/// </summary>
 	public class FileSyncClient : ClientObjectBase
 	{
-		private IFileSyncServer cm;
+		private IFileSyncServer fileSyncServer;
 		private string rootFolder;
 		private string targetFolder;
 		private string configFile;
@@ -83,7 +83,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public string GetMainFileName()
 		{
-			return this.cm.GetMainFile(guid, SyncID);
+			return this.fileSyncServer.GetMainFile(guid, SyncID);
 		}
 
 		/// <summary>
@@ -92,7 +92,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public string GetArgument()
 		{
-			return this.cm.GetArgument(guid, SyncID);
+			return this.fileSyncServer.GetArgument(guid, SyncID);
 		}
 
 		/// <summary>
@@ -101,7 +101,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public string GetVersion()
 		{
-			return this.cm.GetVersion(guid, SyncID);
+			return this.fileSyncServer.GetVersion(guid, SyncID);
 		}
 
 		/// <summary>
@@ -114,7 +114,7 @@ namespace Ax.Remote
 			configFile = String.Empty;
 			try
 			{
-				fileStr = cm.GetFileList(guid, SyncID);
+				fileStr = fileSyncServer.GetFileList(guid, SyncID);
 			}
 			catch
 			{
@@ -122,7 +122,7 @@ namespace Ax.Remote
 			}
 			if (fileStr.Length > 0)
 			{
-				configFile = cm.GetConfigFile(guid, SyncID);
+				configFile = fileSyncServer.GetConfigFile(guid, SyncID);
 				foreach (string file in fileStr.Split(new Char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 				{
 					string[] fileInfo = file.Split(new Char[] { '|' });
@@ -160,7 +160,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public string GetSetupInfo()
 		{
-			return cm.GetSetupInfo(guid, SyncID);
+			return fileSyncServer.GetSetupInfo(guid, SyncID);
 		}
 
 		/// <summary>
@@ -171,7 +171,7 @@ namespace Ax.Remote
 			byte[] buff = null;
 			try
 			{
-				buff = Encryption.ZipDecompress(cm.GetProductInfo(guid, SyncID));
+				buff = Encryption.ZipDecompress(fileSyncServer.GetProductInfo(guid, SyncID));
 			}
 			catch
 			{
@@ -226,7 +226,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public Image GetImage()
 		{
-			byte[] buffer = cm.GetImage(guid, SyncID);
+			byte[] buffer = fileSyncServer.GetImage(guid, SyncID);
 
 			if (buffer == null)
 				return null;
@@ -255,7 +255,7 @@ namespace Ax.Remote
 		/// <param name="obj"></param>
 		private void DoSyncWork(object obj)
 		{
-			if (this.cm == null)
+			if (this.fileSyncServer == null)
 			{
 				Post(new SendOrPostCallback(this.OnSynchroFulfill), true);
 
@@ -286,7 +286,7 @@ namespace Ax.Remote
 				}
 			}
 
-			string configFile = cm.GetConfigFile(guid, SyncID);
+			string configFile = fileSyncServer.GetConfigFile(guid, SyncID);
 			string[] fileArray = fileStr.Split(new Char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 			int maxCount = fileArray.Length;
 			int now = 0;
@@ -334,7 +334,7 @@ namespace Ax.Remote
 
 				Post(new SendOrPostCallback(this.OnSynchroFile), fileInfo[0]);
 
-				byte[] buff = cm.DownloadFile(guid, fileInfo[0], SyncID);
+				byte[] buff = fileSyncServer.DownloadFile(guid, fileInfo[0], SyncID);
 				if (buff.Length == 0)
 				{
 					Directory.Delete(this.RootFolder.Remove(this.RootFolder.Length - 1), true);
@@ -401,8 +401,8 @@ namespace Ax.Remote
 			string runArgument = String.Empty;
             if (runExe)
             {
-                string mainFile = cm.GetMainFile(guid, SyncID);
-                string argument = cm.GetArgument(guid, SyncID);
+                string mainFile = fileSyncServer.GetMainFile(guid, SyncID);
+                string argument = fileSyncServer.GetArgument(guid, SyncID);
                 runArgument = "start \"\" \"" + this.TargetFolder + mainFile + "\"";
                 if (argument.Length > 0)
                 {
@@ -440,7 +440,7 @@ namespace Ax.Remote
 		/// <returns></returns>
 		public bool Uploadin(string rootFolder)
 		{
-			cm.BeginUp(this.guid, this.SyncID);
+			fileSyncServer.BeginUp(this.guid, this.SyncID);
 			if (!rootFolder.EndsWith("\\"))
 			{
 				rootFolder = rootFolder + "\\";
@@ -452,7 +452,7 @@ namespace Ax.Remote
 			}
 			else
 			{
-				cm.EndUp(this.guid, this.SyncID);
+				fileSyncServer.EndUp(this.guid, this.SyncID);
 				return true;
 			}
 		}
@@ -504,7 +504,7 @@ namespace Ax.Remote
 				return true;
 			}
 
-			return cm.Uploadin(this.guid, this.SyncID, buffer, fileName.Substring(rootLen));
+			return fileSyncServer.Uploadin(this.guid, this.SyncID, buffer, fileName.Substring(rootLen));
 		}
 
 		/// <summary>
@@ -572,7 +572,7 @@ namespace Ax.Remote
 		{
 			if(this.isConn)
 			{
-				this.cm = (IFileSyncServer)this.serverObject;
+				this.fileSyncServer = (IFileSyncServer)this.serverObject;
 			}
 
 			base.OnConnected();
